@@ -201,7 +201,9 @@ namespace Terrasoft.Core.Entities
 	}
 
 	/// <summary>
-	/// Reads entities of one schema whose rows pass all filters; every column is always read.
+	/// Reads entities of one schema whose rows pass all filters; every column is always read. Without
+	/// admin rights, a record that has rights rows is read only by a user granted Read on it (groups
+	/// are not modelled).
 	/// </summary>
 	public class EntitySchemaQuery
 	{
@@ -217,7 +219,7 @@ namespace Terrasoft.Core.Entities
 			_rootSchema = rootSchema;
 		}
 
-		public bool UseAdminRights { get; set; }
+		public bool UseAdminRights { get; set; } = true;
 
 		public bool IgnoreDisplayValues { get; set; }
 
@@ -235,7 +237,7 @@ namespace Terrasoft.Core.Entities
 		public EntityCollection GetEntityCollection(UserConnection userConnection)
 		{
 			var collection = new EntityCollection();
-			foreach (var row in userConnection.AppConnection.Table(_rootSchema.Name).Where(row => Filters.All(filter => filter.Matches(row))))
+			foreach (var row in userConnection.AppConnection.Table(_rootSchema.Name).Where(row => Filters.All(filter => filter.Matches(row)) && CanRead(userConnection, row)))
 			{
 				collection.Add(new Entity(_rootSchema, userConnection, row) { Collection = collection });
 			}
@@ -245,6 +247,13 @@ namespace Terrasoft.Core.Entities
 		public Entity GetEntity(UserConnection userConnection, object primaryColumnValue)
 		{
 			return GetEntityCollection(userConnection).FirstOrDefault(entity => Equals(entity.PrimaryColumnValue, primaryColumnValue));
+		}
+
+		private bool CanRead(UserConnection userConnection, Dictionary<string, object> row)
+		{
+			var rights = userConnection.AppConnection.Table("Sys" + _rootSchema.Name + "Right").Where(right => Equals(right["RecordId"], row["Id"])).ToList();
+			return UseAdminRights || rights.Count == 0 || rights.Any(right => Equals(right["SysAdminUnitId"], userConnection.CurrentUser.Id)
+				&& Equals(right["Operation"], EntitySchemaRecordRightOperation.Read));
 		}
 	}
 
