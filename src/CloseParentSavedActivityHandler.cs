@@ -28,6 +28,11 @@ namespace ActivityProcessing
 			// Saving the parent fires the handlers again for it, so the closing can cascade up the
 			// chain of parents.
 			Entity parent = parentsSchemaQuery.GetEntity(_userConnection, parentId);
+			// A parent the user may not read, or one already completed, is left alone.
+			if (parent == null || parent.GetTypedColumnValue<Guid>("StatusId") == Constants.ActivityStatus.Completed)
+			{
+				return;
+			}
 			parent.UseAdminRights = false;
 			parent.SetColumnValue("StatusId", Constants.ActivityStatus.Completed);
 			parent.SetColumnValue("ResultId", Constants.ActivityResult.Completed);
@@ -42,6 +47,11 @@ namespace ActivityProcessing
 			};
 			parentsSchemaQuery.AddAllSchemaColumns(true);
 			Entity parent = parentsSchemaQuery.GetEntity(_userConnection, parentId);
+			// A parent the user may not read, or one already completed, is left alone.
+			if (parent == null || parent.GetTypedColumnValue<Guid>("StatusId") == Constants.ActivityStatus.Completed)
+			{
+				return;
+			}
 			parent.UseAdminRights = false;
 			parent.SetColumnValue("StatusId", Constants.ActivityStatus.Control);
 			parent.Save(false, true);

@@ -62,8 +62,22 @@ namespace ActivityProcessing.Tests
 			Assert.Equal(Result.Completed, Host.Stored<Guid>(_userConnection, parent, "ResultId"));
 
 			var controlledParent = Host.Task(_userConnection, ("StatusId", Status.InWork), ("CloseOnChildClose", true), ("ControllerId", Guid.NewGuid()));
-			handler.OnSaved(Host.Task(_userConnection, ("StatusId", Status.Completed), ("ParentId", controlledParent.PrimaryColumnValue)));
+			var controlledChild = Host.Task(_userConnection, ("StatusId", Status.Completed), ("ParentId", controlledParent.PrimaryColumnValue));
+			handler.OnSaved(controlledChild);
 			Assert.Equal(Status.Control, Host.Stored<Guid>(_userConnection, controlledParent, "StatusId"));
+
+			// Saving the completed child again once the parent is approved leaves the parent completed.
+			controlledParent.SetColumnValue("StatusId", Status.Completed);
+			controlledParent.Save(false, true);
+			handler.OnSaved(controlledChild);
+			Assert.Equal(Status.Completed, Host.Stored<Guid>(_userConnection, controlledParent, "StatusId"));
+
+			// A parent the user may not read is left alone.
+			var unreadableParent = Host.Task(_userConnection, ("StatusId", Status.InWork), ("CloseOnChildClose", true));
+			_userConnection.DBSecurityEngine.SetEntitySchemaRecordRightLevel(Guid.NewGuid(), "Activity", unreadableParent.PrimaryColumnValue,
+				EntitySchemaRecordRightOperation.Read, EntitySchemaRecordRightLevel.AllowAndGrant, false);
+			handler.OnSaved(Host.Task(_userConnection, ("StatusId", Status.Completed), ("ParentId", unreadableParent.PrimaryColumnValue)));
+			Assert.Equal(Status.InWork, Host.Stored<Guid>(_userConnection, unreadableParent, "StatusId"));
 
 			var unflaggedParent = Host.Task(_userConnection, ("StatusId", Status.InWork));
 			handler.OnSaved(Host.Task(_userConnection, ("StatusId", Status.Completed), ("ParentId", unflaggedParent.PrimaryColumnValue)));
