@@ -80,7 +80,7 @@ namespace ActivityProcessing
 			{
 				// The close and open steps share one timestamp so consecutive periods meet
 				// exactly. Closing must come first, or the new row would be closed at once too.
-				var curTime = DateTime.Now;
+				var curTime = DateTime.UtcNow;
 				var userContactId = GetCurentUserContactId();
 				SetDueDateForLastStatusLog(activityId, curTime, userContactId);
 				AddNewStatusLog(activityId, status, curTime, userContactId);
