@@ -237,7 +237,7 @@ namespace Terrasoft.Core.Entities
 		public EntityCollection GetEntityCollection(UserConnection userConnection)
 		{
 			var collection = new EntityCollection();
-			foreach (var row in userConnection.AppConnection.Table(_rootSchema.Name).Where(row => Filters.All(filter => filter.Matches(row)) && CanRead(userConnection, row)))
+			foreach (var row in userConnection.AppConnection.Table(_rootSchema.Name).Where(row => Filters.All(filter => filter.Matches(row)) && (UseAdminRights || CanRead(userConnection, row))))
 			{
 				collection.Add(new Entity(_rootSchema, userConnection, row) { Collection = collection });
 			}
@@ -252,7 +252,7 @@ namespace Terrasoft.Core.Entities
 		private bool CanRead(UserConnection userConnection, Dictionary<string, object> row)
 		{
 			var rights = userConnection.AppConnection.Table("Sys" + _rootSchema.Name + "Right").Where(right => Equals(right["RecordId"], row["Id"])).ToList();
-			return UseAdminRights || rights.Count == 0 || rights.Any(right => Equals(right["SysAdminUnitId"], userConnection.CurrentUser.Id)
+			return rights.Count == 0 || rights.Any(right => Equals(right["SysAdminUnitId"], userConnection.CurrentUser.Id)
 				&& Equals(right["Operation"], EntitySchemaRecordRightOperation.Read));
 		}
 	}
