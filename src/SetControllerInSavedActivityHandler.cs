@@ -42,15 +42,13 @@ namespace ActivityProcessing
 			var controllerColumnName = entity.Schema.Columns.FindByName("Controller").ColumnValueName;
 			var titleColumnName = entity.Schema.Columns.FindByName("Title").ColumnValueName;
 			var statusColumnName = entity.Schema.Columns.FindByName("Status").ColumnValueName;
-			// The variable is named owner but reads the Result column; the condition uses it as
-			// the result.
-			var ownerColumnName = entity.Schema.Columns.FindByName("Result").ColumnValueName;
+			var resultColumnName = entity.Schema.Columns.FindByName("Result").ColumnValueName;
 			var startDateColumnName = entity.Schema.Columns.FindByName("StartDate").ColumnValueName;
 
 			var type = entity.GetTypedColumnValue<Guid>(typeColumnName);
 			var controllerId = entity.GetTypedColumnValue<Guid>(controllerColumnName);
 			var status = entity.GetTypedColumnValue<Guid>(statusColumnName);
-			var result = entity.GetTypedColumnValue<Guid>(ownerColumnName);
+			var result = entity.GetTypedColumnValue<Guid>(resultColumnName);
 			var title = entity.GetTypedColumnValue<string>(titleColumnName);
 			var startDate = entity.GetTypedColumnValue<DateTime>(startDateColumnName);
 
