@@ -22,9 +22,9 @@ namespace ActivityProcessing
 
 		public void OnInserting(Entity entity)
 		{
-			var activitycategoryColumnName = entity.Schema.Columns.FindByName("ActivityCategory").ColumnValueName;
+			var activityCategoryColumnName = entity.Schema.Columns.FindByName("ActivityCategory").ColumnValueName;
 			var isSubstitutableColumnName = entity.Schema.Columns.FindByName("IsSubstitutable").ColumnValueName;
-			Guid activityCategoryId = entity.GetTypedColumnValue<Guid>(activitycategoryColumnName);
+			Guid activityCategoryId = entity.GetTypedColumnValue<Guid>(activityCategoryColumnName);
 			bool isActivitySubstitutable = entity.GetTypedColumnValue<bool>(isSubstitutableColumnName);
 			if (activityCategoryId != Constants.ActivityCategory.Reading && isActivitySubstitutable)
 			{

@@ -36,7 +36,7 @@ namespace ActivityProcessing
 
 		}
 
-		private Guid GetCurentUserContactId()
+		private Guid GetCurrentUserContactId()
 		{
 			return ((SysAdminUnit)_userConnection.CurrentUser).ContactId;
 		}
@@ -81,7 +81,7 @@ namespace ActivityProcessing
 				// The close and open steps share one timestamp so consecutive periods meet
 				// exactly. Closing must come first, or the new row would be closed at once too.
 				var curTime = DateTime.UtcNow;
-				var userContactId = GetCurentUserContactId();
+				var userContactId = GetCurrentUserContactId();
 				SetDueDateForLastStatusLog(activityId, curTime, userContactId);
 				AddNewStatusLog(activityId, status, curTime, userContactId);
 			}

@@ -22,8 +22,8 @@ namespace ActivityProcessing
 		{
 			var typeColumnName = entity.Schema.Columns.FindByName("Type").ColumnValueName;
 			var statusColumnName = entity.Schema.Columns.FindByName("Status").ColumnValueName;
-			Guid tyeId = entity.GetTypedColumnValue<Guid>(typeColumnName);
-			if (tyeId == Constants.ActivityType.Task)
+			Guid typeId = entity.GetTypedColumnValue<Guid>(typeColumnName);
+			if (typeId == Constants.ActivityType.Task)
 			{
 				var statusId = entity.GetTypedColumnValue<Guid>(statusColumnName);
 				if (statusId == Constants.ActivityStatus.Canceled)

@@ -39,7 +39,7 @@ namespace ActivityProcessing
 			parent.Save(false, true);
 		}
 
-		private void ControllParentActivity(Guid parentId)
+		private void ControlParentActivity(Guid parentId)
 		{
 			var parentsSchemaQuery = new EntitySchemaQuery(_userConnection.EntitySchemaManager.FindInstanceByName("Activity"))
 			{
@@ -66,7 +66,7 @@ namespace ActivityProcessing
 
 			return select.ExecuteScalar<int>();
 		}
-		  private int GetChildActivitiesCountInStatusComleted(Guid parentId)
+		  private int GetChildActivitiesCountInStatusCompleted(Guid parentId)
 		{
 			Select select = new Select(_userConnection)
 				.From("Activity")
@@ -102,8 +102,8 @@ namespace ActivityProcessing
 			var typeColumnName = entity.Schema.Columns.FindByName("Type").ColumnValueName;
 			var statusColumnName = entity.Schema.Columns.FindByName("Status").ColumnValueName;
 			var parentColumnName = entity.Schema.Columns.FindByName("Parent").ColumnValueName;
-			Guid tyeId = entity.GetTypedColumnValue<Guid>(typeColumnName);
-			if (tyeId == Constants.ActivityType.Task)
+			Guid typeId = entity.GetTypedColumnValue<Guid>(typeColumnName);
+			if (typeId == Constants.ActivityType.Task)
 			{
 				Guid statusId = entity.GetTypedColumnValue<Guid>(statusColumnName);
 				Guid parentId = entity.GetTypedColumnValue<Guid>(parentColumnName);
@@ -115,7 +115,7 @@ namespace ActivityProcessing
 						// single unfinished child keeps the parent open; 3 children with 3
 						// completed closes it, 3 with 2 does not.
 						int childCount = GetChildActivitiesCount(parentId);
-						int childCountStatusCompleted = GetChildActivitiesCountInStatusComleted(parentId);
+						int childCountStatusCompleted = GetChildActivitiesCountInStatusCompleted(parentId);
 						if (childCount == childCountStatusCompleted)
 						{
 							Guid controllerId = GetController(parentId);
@@ -125,7 +125,7 @@ namespace ActivityProcessing
 							}
 							else
 							{
-								ControllParentActivity(parentId);
+								ControlParentActivity(parentId);
 							}
 						}
 				 }

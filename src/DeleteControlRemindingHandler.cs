@@ -23,12 +23,12 @@ namespace ActivityProcessing
 			var controllerColumnName = entity.Schema.Columns.FindByName("Controller").ColumnValueName;
 			var statusColumnName = entity.Schema.Columns.FindByName("Status").ColumnValueName;
 			Guid typeId = entity.GetTypedColumnValue<Guid>(typeColumnName);
-			var controllerid = entity.GetTypedColumnValue<Guid>(controllerColumnName);
+			var controllerId = entity.GetTypedColumnValue<Guid>(controllerColumnName);
 			var statusId = entity.GetTypedColumnValue<Guid>(statusColumnName);
 			var oldStatusId = entity.GetTypedOldColumnValue<Guid>(statusColumnName);
 			// Entering control counts only from InWork or NotStarted; any move away from control
 			// counts.
-			if (typeId == Constants.ActivityType.Task && controllerid != Guid.Empty && ((statusId !=
+			if (typeId == Constants.ActivityType.Task && controllerId != Guid.Empty && ((statusId !=
 				Constants.ActivityStatus.Control && oldStatusId == Constants.ActivityStatus.Control)
 				|| (statusId == Constants.ActivityStatus.Control && (oldStatusId == Constants.ActivityStatus.InWork
 				|| oldStatusId == Constants.ActivityStatus.NotStarted))))

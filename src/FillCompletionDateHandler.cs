@@ -14,9 +14,9 @@ namespace ActivityProcessing
 		{
 			var typeColumnName = entity.Schema.Columns.FindByName("Type").ColumnValueName;
 			var statusColumnName = entity.Schema.Columns.FindByName("Status").ColumnValueName;
-			Guid tyeId = entity.GetTypedColumnValue<Guid>(typeColumnName);
+			Guid typeId = entity.GetTypedColumnValue<Guid>(typeColumnName);
 
-			if (tyeId == Constants.ActivityType.Task)
+			if (typeId == Constants.ActivityType.Task)
 			{
 				Guid statusId = entity.GetTypedColumnValue<Guid>(statusColumnName);
 				Guid oldStatusId = entity.GetTypedOldColumnValue<Guid>(statusColumnName);
