@@ -38,7 +38,7 @@ namespace ActivityProcessing
 
 		private Guid GetCurrentUserContactId()
 		{
-			return ((SysAdminUnit)_userConnection.CurrentUser).ContactId;
+			return _userConnection.CurrentUser.ContactId;
 		}
 
 		private void SetDueDateForLastStatusLog(Guid activityId, DateTime time, Guid userContactId)

@@ -77,7 +77,7 @@ namespace ActivityProcessing
 			var select = new Select(_userConnection)
 					.Column(Func.Count("Id"))
 					.From("Reminding")
-					.Where("Hash").IsEqual(Column.Parameter(hash)) as Select;
+					.Where("Hash").IsEqual(Column.Parameter(hash));
 			int result = select.ExecuteScalar<int>();
 
 			if (result > 0)

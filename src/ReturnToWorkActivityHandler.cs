@@ -81,7 +81,7 @@ namespace ActivityProcessing
 			var select = new Select(_userConnection)
 					.Column("Name")
 					.From("Contact")
-					.Where("Id").IsEqual(Column.Parameter(controllerId)) as Select;
+					.Where("Id").IsEqual(Column.Parameter(controllerId));
 			string result = select.ExecuteScalar<string>();
 			return result;
 		}
