@@ -44,7 +44,7 @@ namespace ActivityProcessing
 		{
 			// Order matters: the completion time and due date are set before the reminder and
 			// status handlers run on the same unsaved entity.
-			var handlers = new List<ISavingActivityHandler>
+			return new List<ISavingActivityHandler>
 			{
 				new FillCompletionDateHandler(),
 				new CalculateDueDateHandler(),
@@ -53,8 +53,6 @@ namespace ActivityProcessing
 				new NeedControlSavedActivityHandler(_userConnection, _remindingUtils),
 				new ReopenParentSavingActivityHandler(_userConnection)
 			};
-
-			return handlers;
 		}
 
 		private IList<ISavedActivityHandler> ConstructSavedHandlers()
@@ -62,7 +60,7 @@ namespace ActivityProcessing
 
 			// These run after the record is stored, so they may query the database for the saved
 			// row and its parent or children.
-			var handlers = new List<ISavedActivityHandler>
+			return new List<ISavedActivityHandler>
 			{
 				new AddRigthsHandler(_userConnection),
 				new CloseParentSavedActivityHandler(_userConnection),
@@ -70,19 +68,15 @@ namespace ActivityProcessing
 				new AddStatusLogHandler(_userConnection),
 				new SetControllerInSavedActivityHandler(_userConnection, _remindingUtils)
 			};
-
-			return handlers;
 		}
 
 		private IList<IInsertingActivityHandler> ConstructInsertingHandlers()
 		{
 
-			var handlers = new List<IInsertingActivityHandler>
+			return new List<IInsertingActivityHandler>
 			{
 				new AddActivityToDeputyHandler(_userConnection)
 			};
-
-			return handlers;
 		}
 
 		public void OnSaved(Entity entity)

@@ -63,10 +63,7 @@ namespace ActivityProcessing
 					.And("sa", "EndDate").IsGreaterOrEqual(Column.Parameter(startDate))
 					.And("sa", "StartDate").IsLessOrEqual(Column.Parameter(startDate));
 
-			Guid deputyId = select.ExecuteScalar<Guid>();
-
-			return deputyId;
-
+			return select.ExecuteScalar<Guid>();
 		}
 	}
 }

@@ -63,9 +63,7 @@ namespace ActivityProcessing
 				.Column("Id")
 				.Where("ContactId").IsEqual(Column.Parameter(controllerId));
 			
-			var res = controllerUserIdSelect.ExecuteScalar<Guid>();
-
-			return res;
+			return controllerUserIdSelect.ExecuteScalar<Guid>();
 		}
 	}
 }

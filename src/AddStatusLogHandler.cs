@@ -30,10 +30,7 @@ namespace ActivityProcessing
 
 			// An empty Guid is returned when there is no open row yet, so the first save of any
 			// task with a status writes a row.
-			var lastStatusId = selectQuery.ExecuteScalar<Guid>();
-
-			return lastStatusId;
-
+			return selectQuery.ExecuteScalar<Guid>();
 		}
 
 		private Guid GetCurrentUserContactId()

@@ -66,8 +66,7 @@ namespace ActivityProcessing
 			// Read without lock hints, because this runs inside the saving transaction of the
 			// activity.
 			select.SpecifyNoLockHints(true);
-			Guid calendarId = select.ExecuteScalar<Guid>();
-			return calendarId;
+			return select.ExecuteScalar<Guid>();
 		}
 	}
 }

@@ -25,8 +25,7 @@ namespace ActivityProcessing
 		private string GetLczStringValue()
 		{
 			var lczString = new LocalizableString(_userConnection.Workspace.ResourceStorage, "ValmevioTaskLocalization", "LocalizableStrings.NeedControlActivityTemplate.Value");
-			string value = lczString.Value ?? lczString.GetCultureValue(GeneralResourceStorage.DefCulture, false);
-			return value;
+			return lczString.Value ?? lczString.GetCultureValue(GeneralResourceStorage.DefCulture, false);
 		}
 
 		/// <summary>
@@ -35,8 +34,7 @@ namespace ActivityProcessing
 		/// </summary>
 		public string GenerateHash(Guid activityId, Guid controllerId)
 		{
-			var hash = ("NeedControlActivity" + activityId.ToString() + "_" + controllerId.ToString());
-			return hash;
+			return "NeedControlActivity" + activityId.ToString() + "_" + controllerId.ToString();
 		}
 
 		/// <summary>

@@ -24,8 +24,7 @@ namespace ActivityProcessing
 		private string GetLczStringValue()
 		{
 			var lczString = new LocalizableString(_userConnection.Workspace.ResourceStorage, "ValmevioTaskLocalization", "LocalizableStrings.ReturnToWorkActivityTemplate.Value");
-			string value = lczString.Value ?? lczString.GetCultureValue(GeneralResourceStorage.DefCulture, false);
-			return value;
+			return lczString.Value ?? lczString.GetCultureValue(GeneralResourceStorage.DefCulture, false);
 		}
 
 
@@ -35,8 +34,7 @@ namespace ActivityProcessing
 		/// </summary>
 		public string GenerateHash(Guid activityId, Guid controllerId)
 		{
-			var hash = ("ReturnToWorkActivity" + activityId.ToString() + "_" + controllerId.ToString());
-			return hash;
+			return "ReturnToWorkActivity" + activityId.ToString() + "_" + controllerId.ToString();
 		}
 
 		public void OnSaving(Entity entity)
@@ -82,8 +80,7 @@ namespace ActivityProcessing
 					.Column("Name")
 					.From("Contact")
 					.Where("Id").IsEqual(Column.Parameter(controllerId));
-			string result = select.ExecuteScalar<string>();
-			return result;
+			return select.ExecuteScalar<string>();
 		}
 	}
 }

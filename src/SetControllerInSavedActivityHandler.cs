@@ -25,15 +25,13 @@ namespace ActivityProcessing
 
 		public string GenerateHash(Guid activityId, Guid controllerId)
 		{
-			var hash = ("SetControllerInActivity" + activityId.ToString() + "_" + controllerId.ToString());
-			return hash;
+			return "SetControllerInActivity" + activityId.ToString() + "_" + controllerId.ToString();
 		}
 
 		private string GetLczStringValue()
 		{
 			var lczString = new LocalizableString(_userConnection.Workspace.ResourceStorage, "ValmevioTaskLocalization", "LocalizableStrings.SetControllerInActivityTemplate.Value");
-			string value = lczString.Value ?? lczString.GetCultureValue(GeneralResourceStorage.DefCulture, false);
-			return value;
+			return lczString.Value ?? lczString.GetCultureValue(GeneralResourceStorage.DefCulture, false);
 		}
 
 		public void OnSaved(Entity entity)
